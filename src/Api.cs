@@ -137,7 +137,7 @@ using System; using System.Collections.Generic; using System.Diagnostics; using 
                 if (line == null) throw new InvalidOperationException("客户端登录器拒绝了启动资料。");
                 var handoff = await NativeHandoff.StartAsync(executable, line, "original",
                     routed ? Config.Host : null, routed ? RouteHost : null, Config.Host, routed && routeUdp);
-                if (handoff != HandoffResult.Success)
+                if (handoff != HandoffResult.Done)
                     throw new InvalidOperationException(handoff == HandoffResult.TimedOut
                         ? "客户端启动超时，请关闭游戏后重试。"
                         : "客户端在登录交接完成前退出。");

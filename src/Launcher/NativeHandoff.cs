@@ -42,13 +42,13 @@ internal static class NativeHandoff {
   Task timeoutTask=Task.Delay(timeout);
   var connectResult=Task.Factory.FromAsync(pipe.BeginWaitForConnection,pipe.EndWaitForConnection,null);Observe(connectResult);
   Task first=await Task.WhenAny(connectResult,exited,timeoutTask).ConfigureAwait(false);
-  if(first!=connectResult)return first==exited?HandoffResult.GameExited:HandoffResult.Timeout;
+  if(first!=connectResult)return first==exited?HandoffResult.GameExited:HandoffResult.TimedOut;
   await connectResult.ConfigureAwait(false);
   var writeTask=pipe.WriteAsync(line,0,line.Length);Observe(writeTask);Task firstWrite=await Task.WhenAny(writeTask,exited,timeoutTask).ConfigureAwait(false);
-  if(firstWrite!=writeTask)return firstWrite==exited?HandoffResult.GameExited:HandoffResult.Timeout;
+  if(firstWrite!=writeTask)return firstWrite==exited?HandoffResult.GameExited:HandoffResult.TimedOut;
   await writeTask.ConfigureAwait(false);
   Task drain=Task.Run(pipe.WaitForPipeDrain);Observe(drain);Task firstDrain=await Task.WhenAny(drain,exited,timeoutTask).ConfigureAwait(false);
-  if(firstDrain!=drain)return firstDrain==exited?HandoffResult.GameExited:HandoffResult.Timeout;
+  if(firstDrain!=drain)return firstDrain==exited?HandoffResult.GameExited:HandoffResult.TimedOut;
   bool peerClosed=false;
   // An IOException here means the game closed its end. The one-second wait tells an exit apart
   // from a normal read-and-close.
@@ -72,7 +72,7 @@ internal static class NativeHandoff {
   // Routing is off only when both are null. Otherwise origin must equal the fixed address and node
   // must be canonical IPv4.
   if(origin==null&&node==null)return;
-  if(origin!="203.0.113.10"||!IPAddress.TryParse(node,out address)||address.AddressFamily!=AddressFamily.InterNetwork||address.ToString()!=node||node=="0.0.0.0")throw new InvalidDataException("客户端节点配置无效。");
+  if(origin!=ServerDiscovery.OfficialHost||!IPAddress.TryParse(node,out address)||address.AddressFamily!=AddressFamily.InterNetwork||address.ToString()!=node||node=="0.0.0.0")throw new InvalidDataException("客户端节点配置无效。");
   start.EnvironmentVariables["FS_ROUTE_ORIGIN"]=origin;start.EnvironmentVariables["FS_ROUTE_NODE"]=node;if(routeUdp)start.EnvironmentVariables["FS_ROUTE_UDP"]="1";
  }
  internal static async Task<HandoffResult> StartAsync(string executable,byte[] line,string roomTransport=null,string origin=null,string node=null,string serverIp=null,bool routeUdp=false) {

@@ -28,7 +28,7 @@ namespace FreeStyle.Launcher
             nodes.Add(new RouteNode { Id = Direct, Name = "广州直连", Host = config.Host });
             // Relays are offered only for this host and port. A null AccelerationEnabled counts as
             // enabled.
-            if (config.AccelerationEnabled != false && config.Host == "203.0.113.10" && config.Port == 31003)
+            if (config.AccelerationEnabled != false && config.Host == ServerDiscovery.OfficialHost && config.Port == 31003)
             {
                 // Configured nodes replace the defaults entirely. An empty array yields no relays.
                 RouteNode[] accelerators = config.Nodes ?? new[]

@@ -404,7 +404,7 @@ namespace FreeStyle.Update
         /// cross-host hop must be HTTPS to one of the listed domains. The leading dot in the suffix
         /// checks keeps a look-alike host that only ends in the same letters from matching.
         /// </summary>
-        private static bool IsTrustedRedirect(Uri fromUri, Uri toUri)
+        internal static bool IsTrustedRedirect(Uri fromUri, Uri toUri)
         {
             if (fromUri == null || toUri == null) return false;
             if (fromUri.Scheme == Uri.UriSchemeHttps && toUri.Scheme != Uri.UriSchemeHttps) return false;
