@@ -1,7 +1,7 @@
 // Stand-in for the release side, which these machines lack: turns a client folder into a release
 // base in the layout DeltaUpdater reads (current/manifest.json, content-addressed blobs, a gzip
 // FastCDC index for each file large enough to chunk, cut by the launcher's own FastCdc, and the
-// FSPK pack of small files), and writes the stand-in game client files.
+// FSPK pack of the small files that have no index), and writes the stand-in game client files.
 // Usage: mono Release.exe publish <client folder> <release base folder> <version> [seed path ...]
 //        mono Release.exe client <folder>
 using System;
@@ -44,7 +44,7 @@ public static class Release
                 entry.IndexSize = index.Length;
                 Blob(target, entry.Index, index);
             }
-            if (bytes.Length < DeltaUpdater.ParallelFullThreshold) small[entry.SHA256] = path;
+            if (bytes.Length < DeltaUpdater.ParallelFullThreshold && entry.Index == null) small[entry.SHA256] = path;
             files.Add(entry);
         }
         var manifest = new UpdateManifest { Version = version, Files = files.ToArray() };
