@@ -10,7 +10,7 @@ here=$(cd "$(dirname "$0")" && pwd)
 out=$here/out
 mkdir -p "$out/tls"
 if [ ! -f "$out/tls/server.crt" ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=FreeStyle stand-in CA" \
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=FreeStyle stand-in CA $(openssl rand -hex 4)" \
     -keyout "$out/tls/ca.key" -out "$out/tls/ca.crt" 2>/dev/null
   openssl req -newkey rsa:2048 -nodes -subj "/CN=launch.example" \
     -keyout "$out/tls/server.key" -out "$out/tls/server.csr" 2>/dev/null
