@@ -26,7 +26,7 @@ public static class Release
     /// <summary>
     /// Publishes every file under source; paths named in seeds get Mode "seed".
     /// </summary>
-    public static UpdateManifest Publish(string source, string target, string version, params string[] seeds)
+    public static void Publish(string source, string target, string version, params string[] seeds)
     {
         source = Path.GetFullPath(source);
         var files = new List<ManifestFile>();
@@ -56,7 +56,6 @@ public static class Release
         }
         Directory.CreateDirectory(Path.Combine(target, "current"));
         File.WriteAllText(Path.Combine(target, "current", "manifest.json"), new JavaScriptSerializer().Serialize(manifest), new UTF8Encoding(false));
-        return manifest;
     }
 
     static void Blob(string target, string name, byte[] bytes)
@@ -115,7 +114,7 @@ public static class Release
         File.WriteAllText(Path.Combine(folder, "FSHD.dll"), "FSHD adapter placeholder\n");
     }
 
-    public static byte[] ClientExecutable(string importName)
+    static byte[] ClientExecutable(string importName)
     {
         var image = new byte[0x400];
         Action<int, int> u16 = (at, v) => BitConverter.GetBytes((ushort)v).CopyTo(image, at);

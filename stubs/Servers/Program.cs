@@ -8,7 +8,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
-using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.Extensions.FileProviders;
 
 string root = Path.GetFullPath(args.Length > 0 ? args[0] : "stubs/out");
@@ -32,8 +31,7 @@ app.UseStaticFiles(new StaticFileOptions
 {
     FileProvider = new PhysicalFileProvider(Path.Combine(root, "www")),
     ServeUnknownFileTypes = true,
-    DefaultContentType = "application/octet-stream",
-    ContentTypeProvider = new FileExtensionContentTypeProvider()
+    DefaultContentType = "application/octet-stream"
 });
 
 app.MapGet("/v1/status", () => Reply(new { Ok = true }));
