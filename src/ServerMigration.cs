@@ -47,9 +47,10 @@ public static class ServerMigration {
   Dictionary<string,object> config;
   if(exists){config=Json.Deserialize<Dictionary<string,object>>(File.ReadAllText(configPath,Encoding.UTF8));if(config==null||!config.ContainsKey("Host")||!config.ContainsKey("CertificateSHA256"))throw new InvalidOperationException("现有登录器配置不完整，未作修改。");
    string currentHost=Convert.ToString(config["Host"]);string currentFingerprint=Convert.ToString(config["CertificateSHA256"]);bool previous=currentHost==(string)endpoint["PreviousHost"]&&string.Equals(currentFingerprint,(string)endpoint["PreviousCertificateSHA256"],StringComparison.OrdinalIgnoreCase);bool recommended=currentHost==(string)endpoint["Host"]&&string.Equals(currentFingerprint,(string)endpoint["CertificateSHA256"],StringComparison.OrdinalIgnoreCase);if(!previous&&!recommended)throw new InvalidOperationException("此目录指向其他服务器，未修改连接设置。");
-   // Already current means the recommended pair, port 31003 and a matching or absent discovery
-   // URL; in that case nothing is written and the method returns false.
-   object oldDiscovery;bool discoveryUnchanged=!endpoint.ContainsKey("DiscoveryUrl")||(config.TryGetValue("DiscoveryUrl",out oldDiscovery)&&Convert.ToString(oldDiscovery)==Convert.ToString(endpoint["DiscoveryUrl"]));if(recommended&&Convert.ToInt32(config["Port"])==31003&&discoveryUnchanged)return false;}
+   // Already current means the recommended pair, port 31003 (an absent Port is the launcher's
+   // default 31003) and a matching or absent discovery URL; in that case nothing is written and
+   // the method returns false.
+   object oldDiscovery,port;bool discoveryUnchanged=!endpoint.ContainsKey("DiscoveryUrl")||(config.TryGetValue("DiscoveryUrl",out oldDiscovery)&&Convert.ToString(oldDiscovery)==Convert.ToString(endpoint["DiscoveryUrl"]));if(recommended&&(!config.TryGetValue("Port",out port)||Convert.ToInt32(port)==31003)&&discoveryUnchanged)return false;}
   else{config=new Dictionary<string,object>();config["Clients"]=new object[]{new{Name="怀旧服",Directory=".",Executable="FreeStyle.exe",Handoff=true}};}
   config["Host"]=endpoint["Host"];config["Port"]=endpoint["Port"];config["CertificateSHA256"]=endpoint["CertificateSHA256"];
   if(endpoint.ContainsKey("DiscoveryUrl")){if(Convert.ToString(endpoint["DiscoveryUrl"])!="https://launch.example/FreeStyleRetro/server.json")throw new InvalidOperationException("Invalid fixed discovery origin.");config["DiscoveryUrl"]=endpoint["DiscoveryUrl"];}

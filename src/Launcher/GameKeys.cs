@@ -249,11 +249,11 @@ namespace FreeStyle.Launcher
                 case Keys.LControlKey:
                 case Keys.RControlKey:
                     // Right Ctrl and right Alt carry the extended flag, and the left ones do not.
-                    return (!extended || key == Keys.RControlKey) ? 29 : 157;
+                    return (!extended && key != Keys.RControlKey) ? 29 : 157;
                 case Keys.Menu:
                 case Keys.LMenu:
                 case Keys.RMenu:
-                    return (!extended || key == Keys.RMenu) ? 56 : 184;
+                    return (!extended && key != Keys.RMenu) ? 56 : 184;
             }
 
             // 保持数字键盘非扩展组合，方向键/Home/End/PageUp/PageDown 继续走扩展分支。

@@ -327,9 +327,13 @@ public sealed class LauncherForm : Form {
             ((RouteNode)node.SelectedItem).Id, cancelUpdate.Token);
         api.UseRoute(choice.Node);
         RefreshNodes();
-        // If the chosen node was unavailable, the list follows the fallback to "direct".
+        // If the chosen node was unavailable, the list follows the fallback to "direct", with
+        // loading held so the saved node preference stays the user's choice.
         if (choice.FellBack) {
-            node.SelectedItem = Array.Find(nodes, n => n.Id == "direct");
+            bool previous = loading;
+            loading = true;
+            try { node.SelectedItem = Array.Find(nodes, n => n.Id == "direct"); }
+            finally { loading = previous; }
             status.Text = "加速节点不可用，已切换广州直连。";
         } else status.Text = "当前连接：" + choice.Node.Name;
     }
@@ -487,7 +491,7 @@ public sealed class LauncherForm : Form {
                 MessageBox.Show(this, result.Message, "注册成功");
                 status.Text = "注册成功，点击登录并启动。";
             } catch (Exception ex) { Failure(ex); status.Text = "注册未完成。"; }
-            finally { Busy(false, status.Text); }
+            finally { Busy(false, status.Text); if (cancelUpdate.IsCancellationRequested) Close(); }
         }
     }
 
@@ -509,7 +513,7 @@ public sealed class LauncherForm : Form {
                 MessageBox.Show(this, result.Message, "修改成功");
                 status.Text = "密码已更新。";
             } catch (Exception ex) { Failure(ex); status.Text = "修改未完成。"; }
-            finally { Busy(false, status.Text); }
+            finally { Busy(false, status.Text); if (cancelUpdate.IsCancellationRequested) Close(); }
         }
     }
 

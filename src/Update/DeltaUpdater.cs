@@ -549,6 +549,8 @@ namespace FreeStyle.Update
                     activeBaseUrl = baseUrl;
                     return manifest;
                 }
+                // Cancellation by the caller propagates instead of trying the next mirror.
+                catch (OperationCanceledException) { throw; }
                 catch (Exception ex) { last = ex; }
             }
             throw new IOException("无法从任何更新源获取 manifest.json。", last);

@@ -36,6 +36,13 @@ namespace FreeStyle.Tests
             Assert.Equal("203.0.113.10", Host(client));
             Assert.Single(Directory.GetFiles(client, "cloud-launcher.json.before-server-migration-*.bak"));
             Assert.Equal(1, Stand.Run(Tool, client, "/apply", Stand.Temp()).Item1);
+
+            // A current config without Port takes the launcher's default 31003 and is left alone.
+            var current = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(client, "cloud-launcher.json")));
+            current.Remove("Port");
+            Stand.WriteConfig(client, current);
+            Assert.Equal(0, Stand.Run(Tool, client, "/apply", client).Item1);
+            Assert.Single(Directory.GetFiles(client, "cloud-launcher.json.before-server-migration-*.bak"));
         }
 
         [Fact]
