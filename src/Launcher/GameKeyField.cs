@@ -30,13 +30,13 @@ namespace FreeStyle.Launcher
         {
             if (message.Msg == 0x100 || message.Msg == 0x104)
             {
-                var keyup = message.Msg == 0x104;
+                var sysKeyDown = message.Msg == 0x104;
                 var key = (Keys)(int)message.WParam & Keys.KeyCode;
                 var modifiers = ModifierKeys;
 
                 // Back and Esc clear the field only when AllowClear is set. Otherwise Scan returns
                 // -1 for them and they pass through.
-                if (AllowClear && !keyup && modifiers == Keys.None)
+                if (AllowClear && !sysKeyDown && modifiers == Keys.None)
                 {
                     if (key == Keys.Back || key == Keys.Escape)
                     {
@@ -45,7 +45,7 @@ namespace FreeStyle.Launcher
                     }
                 }
 
-                if (GameKeys.SingleKeyModifiersAllowed(key, modifiers, keyup))
+                if (GameKeys.SingleKeyModifiersAllowed(key, modifiers, sysKeyDown))
                 {
                     var scan = GameKeys.MessageScan(key, message.LParam.ToInt64());
                     if (scan >= 0)

@@ -23,7 +23,7 @@ public sealed class LauncherForm : Form {
     readonly TextBox password = new TextBox();
     readonly CheckBox remember;
     readonly Label status;
-    readonly Button login = new Button(), register = new Button(), settings = new Button(), gameSettings = new Button();
+    readonly Button login = new Button(), register = new Button(), changePassword = new Button(), gameSettings = new Button();
     readonly UpdateProgressBar updateProgress;
     readonly CancellationTokenSource cancelUpdate = new CancellationTokenSource();
     bool busy;
@@ -145,9 +145,9 @@ public sealed class LauncherForm : Form {
         StyleButton(register, "Register", "注册账号", 236, false);
         register.TabIndex = 6;
         register.Click += async (s, e) => await Register();
-        StyleButton(settings, "ChangePassword", "修改密码", 440, false);
-        settings.TabIndex = 7;
-        settings.Click += async (s, e) => await Settings();
+        StyleButton(changePassword, "ChangePassword", "修改密码", 440, false);
+        changePassword.TabIndex = 7;
+        changePassword.Click += async (s, e) => await ChangePassword();
         StyleButton(gameSettings, "GameSettings", "设置", 540, false);
         gameSettings.Bounds = new Rectangle(540, 44, 88, 32);
         gameSettings.TabIndex = 8;
@@ -301,7 +301,7 @@ public sealed class LauncherForm : Form {
     }
     void Busy(bool value, string message) {
         // Resolution and game settings are re-enabled only when the display supports HD.
-        busy = value; node.Enabled = measure.Enabled = login.Enabled = register.Enabled = settings.Enabled = account.Enabled = password.Enabled = remember.Enabled = !value; resolution.Enabled = gameSettings.Enabled = !value && display?.SupportsHD == true; status.Text = message; UseWaitCursor = value;
+        busy = value; node.Enabled = measure.Enabled = login.Enabled = register.Enabled = changePassword.Enabled = account.Enabled = password.Enabled = remember.Enabled = !value; resolution.Enabled = gameSettings.Enabled = !value && display?.SupportsHD == true; status.Text = message; UseWaitCursor = value;
     }
     void RefreshNodes() {
         int selected = node.SelectedIndex;
@@ -427,9 +427,9 @@ public sealed class LauncherForm : Form {
         if (busy) return;
         // When PreparedFor reports the profile ready, the bar starts full and only the version
         // check is shown.
-        bool updateAvailable = api.PreparedFor(profile);
-        Busy(true, updateAvailable ? "正在检查版本号……" : "正在检查客户端更新……");
-        updateProgress.Value = updateAvailable ? 100 : 0;
+        bool alreadyPrepared = api.PreparedFor(profile);
+        Busy(true, alreadyPrepared ? "正在检查版本号……" : "正在检查客户端更新……");
+        updateProgress.Value = alreadyPrepared ? 100 : 0;
         bool restartAfter = false;
         bool progressVisible = true;
         Progress<UpdateProgress> progress = new Progress<UpdateProgress>(p => {
@@ -495,7 +495,7 @@ public sealed class LauncherForm : Form {
         }
     }
 
-    async Task Settings() {
+    async Task ChangePassword() {
         using (AccountDialog dialog = new AccountDialog(true)) {
             dialog.Account = account.Text.Trim();
             if (dialog.ShowDialog(this) != DialogResult.OK) return;

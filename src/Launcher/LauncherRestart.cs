@@ -34,18 +34,18 @@ namespace FreeStyle.Launcher
                 // offsets below can point.
                 if(stream.Length<256||stream.Length>64L*1024*1024)throw new System.IO.InvalidDataException("登录器文件无效。");
                 // Offset 60 of the DOS header holds the file offset of the PE signature.
-                stream.Position=60;long e=r.ReadUInt32();
-                stream.Position=e;if(r.ReadUInt32()!=0x4550)throw new System.IO.InvalidDataException("登录器文件无效。");
-                stream.Position=e+6;int sections=r.ReadUInt16();
-                stream.Position=e+20;int optSize=r.ReadUInt16();
-                long opt=e+24;stream.Position=opt;int magic=r.ReadUInt16();
+                stream.Position=60;long peOffset=r.ReadUInt32();
+                stream.Position=peOffset;if(r.ReadUInt32()!=0x4550)throw new System.IO.InvalidDataException("登录器文件无效。");
+                stream.Position=peOffset+6;int sections=r.ReadUInt16();
+                stream.Position=peOffset+20;int optSize=r.ReadUInt16();
+                long opt=peOffset+24;stream.Position=opt;int magic=r.ReadUInt16();
                 // 0x10B is PE32 and 0x20B is PE32+, and the data directories start at different
                 // offsets for each.
                 if((magic!=0x10B&&magic!=0x20B)||sections<1||sections>96)throw new System.IO.InvalidDataException("登录器文件无效。");
                 // Data directory 14 is the CLR runtime header, and each directory entry is 8
                 // bytes.
                 stream.Position=opt+(magic==0x10B?96:112)+14*8;uint clr=r.ReadUInt32();long sectionTable=opt+optSize;
-                System.Func<uint,long> off=(uint rva)=>
+                System.Func<uint,long> offset=(uint rva)=>
                 {
                     for(int i=0;i<sections;i++)
                     {
@@ -61,7 +61,7 @@ namespace FreeStyle.Launcher
                     throw new System.IO.InvalidDataException("登录器文件无效。");
                 };
                 // The metadata directory RVA sits 8 bytes into the CLR header.
-                long com=off(clr);stream.Position=com+8;uint metaRva=r.ReadUInt32();long meta=off(metaRva);
+                long com=offset(clr);stream.Position=com+8;uint metaRva=r.ReadUInt32();long meta=offset(metaRva);
                 stream.Position=meta;if(r.ReadUInt32()!=0x424A5342)throw new System.IO.InvalidDataException("登录器元数据无效。");
                 /*version*/stream.Position=meta+12;uint verLen=r.ReadUInt32();
                 if(verLen>1024)throw new System.IO.InvalidDataException("登录器元数据无效。");

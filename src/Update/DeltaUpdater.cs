@@ -153,12 +153,12 @@ namespace FreeStyle.Update
             // compare-exchange succeeds reports, and the others drop their update.
             if (Interlocked.CompareExchange(ref lastReportTick, now, last) != last) return;
             long total = Interlocked.Read(ref liveFileTotal);
-            // The elapsed floor of 0.05 s avoids a huge first rate. kbps holds bytes per second:
+            // The elapsed floor of 0.05 s avoids a huge first rate. For example,
             // 12 MiB in 4 s reads "3.00 MB/s".
             double elapsedSec = Math.Max(0.05, (now - Interlocked.Read(ref speedStartTick)) / (double)Stopwatch.Frequency);
-            double kbps = current / elapsedSec;
-            string speed = kbps >= 1024 * 1024 ? (kbps / (1024.0 * 1024.0)).ToString("0.00", CultureInfo.InvariantCulture) + " MB/s"
-                : (kbps / 1024.0).ToString("0.0", CultureInfo.InvariantCulture) + " KB/s";
+            double bytesPerSecond = current / elapsedSec;
+            string speed = bytesPerSecond >= 1024 * 1024 ? (bytesPerSecond / (1024.0 * 1024.0)).ToString("0.00", CultureInfo.InvariantCulture) + " MB/s"
+                : (bytesPerSecond / 1024.0).ToString("0.0", CultureInfo.InvariantCulture) + " KB/s";
             long overallTotal = Interlocked.Read(ref overallTotalBytes);
             int percent = ComputeOverallPercent();
             string msg = overallFileCount > 1 && overallTotal > 0
@@ -876,9 +876,9 @@ namespace FreeStyle.Update
                         while (true)
                         {
                             cancellation.ThrowIfCancellationRequested();
-                            int my = Interlocked.Increment(ref nextIdx) - 1;
-                            if (my >= spans.Count) break;
-                            KeyValuePair<int, ByteSpan> item = spans[my];
+                            int index = Interlocked.Increment(ref nextIdx) - 1;
+                            if (index >= spans.Count) break;
+                            KeyValuePair<int, ByteSpan> item = spans[index];
                             ByteSpan span = item.Value;
                             string url;
                             lock (urlLock) url = directUrl;
@@ -1114,32 +1114,32 @@ namespace FreeStyle.Update
                 var changedList = new List<ManifestFile>(); // delta (has Index)
                 var fullLarge = new List<ManifestFile>();   // >=2MB,不打包，直接传
                 var fullSmall = new List<ManifestFile>();   // < 2MB
-                int seedSkipped = 0;
+                int skipped = 0;
                 long bytesSaved = 0;
                 for (int i = 0; i < files.Length; i++)
                 {
                     cancellation.ThrowIfCancellationRequested();
-                    var entryLoop = files[i];
-                    string local = LocalPath(entryLoop.Path);
+                    var entry = files[i];
+                    string local = LocalPath(entry.Path);
                     bool exists = File.Exists(local);
                     // Files in seed mode are kept whenever they exist, whatever their content.
-                    if (exists && entryLoop.Mode == "seed") { seedSkipped++; continue; } // keep user resources
+                    if (exists && entry.Mode == "seed") { skipped++; continue; } // keep user resources
                     if (previousByPath != null)
                     {
                         ManifestFile previous;
-                        if (exists && previousByPath.TryGetValue(entryLoop.Path, out previous) && previous.SHA256 == entryLoop.SHA256 && previous.Size == entryLoop.Size && previous.Mode == entryLoop.Mode) { seedSkipped++; continue; }
+                        if (exists && previousByPath.TryGetValue(entry.Path, out previous) && previous.SHA256 == entry.SHA256 && previous.Size == entry.Size && previous.Mode == entry.Mode) { skipped++; continue; }
                     }
                     else
                     {
-                        if (exists && new FileInfo(local).Length == entryLoop.Size && await Task.Run(() => ManifestContract.Sha256File(local)).ConfigureAwait(false) == entryLoop.SHA256) { seedSkipped++; continue; }
+                        if (exists && new FileInfo(local).Length == entry.Size && await Task.Run(() => ManifestContract.Sha256File(local)).ConfigureAwait(false) == entry.SHA256) { skipped++; continue; }
                     }
-                    string ready = WorkPath("ready/" + entryLoop.SHA256 + ".ready");
-                    bool readyValid = File.Exists(ready) && new FileInfo(ready).Length == entryLoop.Size;
-                    if (readyValid) readyValid = await Task.Run(() => ManifestContract.Sha256File(ready)).ConfigureAwait(false) == entryLoop.SHA256;
-                    if (readyValid) { readyCached.Add(entryLoop); bytesSaved += entryLoop.Size; }
-                    else if (exists && !String.IsNullOrEmpty(entryLoop.Index)) changedList.Add(entryLoop);
-                    else if (entryLoop.Size >= ParallelFullThreshold) fullLarge.Add(entryLoop);
-                    else fullSmall.Add(entryLoop);
+                    string ready = WorkPath("ready/" + entry.SHA256 + ".ready");
+                    bool readyValid = File.Exists(ready) && new FileInfo(ready).Length == entry.Size;
+                    if (readyValid) readyValid = await Task.Run(() => ManifestContract.Sha256File(ready)).ConfigureAwait(false) == entry.SHA256;
+                    if (readyValid) { readyCached.Add(entry); bytesSaved += entry.Size; }
+                    else if (exists && !String.IsNullOrEmpty(entry.Index)) changedList.Add(entry);
+                    else if (entry.Size >= ParallelFullThreshold) fullLarge.Add(entry);
+                    else fullSmall.Add(entry);
                     if ((i + 1) % 20 == 0 || i + 1 == files.Length) Report((previousByPath == null ? "检查本地文件 " : "准备版本更新 ") + (i + 1) + "/" + files.Length, 2 + ((i + 1) * 15 / Math.Max(1, files.Length)));
                 }
 
@@ -1216,9 +1216,9 @@ namespace FreeStyle.Update
                                 while (true)
                                 {
                                     cancellation.ThrowIfCancellationRequested();
-                                    int my = Interlocked.Increment(ref next) - 1;
-                                    if (my >= uniqueFullSmall.Count) break;
-                                    ManifestFile f = uniqueFullSmall[my];
+                                    int index = Interlocked.Increment(ref next) - 1;
+                                    if (index >= uniqueFullSmall.Count) break;
+                                    ManifestFile f = uniqueFullSmall[index];
                                     string ready = WorkPath("ready/" + f.SHA256 + ".ready");
                                     // The ready file is re-checked here so a file already prepared
                                     // is not fetched again.
@@ -1272,7 +1272,7 @@ namespace FreeStyle.Update
                 return new UpdateStats
                 {
                     Version = manifest.Version, ActiveBaseUrl = activeBaseUrl, TotalFiles = files.Length,
-                    SkippedFiles = seedSkipped, DeltaUpdatedFiles = changedList.Count, FullDownloadedFiles = fullSmall.Count + fullLarge.Count,
+                    SkippedFiles = skipped, DeltaUpdatedFiles = changedList.Count, FullDownloadedFiles = fullSmall.Count + fullLarge.Count,
                     ResumedCachedFiles = readyCached.Count, BytesDownloaded = Interlocked.Read(ref bytesDownloaded), BytesReusedLocally = Interlocked.Read(ref bytesReusedLocally), BytesResumedFromCache = Interlocked.Read(ref bytesResumedFromCache),
                     HttpRequests = Volatile.Read(ref httpRequests), ElapsedMs = timer.ElapsedMilliseconds, Manifest = manifest
                 };
