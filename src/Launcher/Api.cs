@@ -11,14 +11,14 @@ using System; using System.Collections.Generic; using System.Diagnostics; using 
         /// Update URLs are normalized and written back into the caller's Configuration. Blank
         /// fallback entries are left as they are. Setting TLS 1.2 applies to the whole process.
         /// </summary>
-        public Api(Configuration config) { Config = config; IPAddress ip; if (!IPAddress.TryParse(config.Host, out ip) || config.Port < 1024 || config.Port > 65535 || !Regex.IsMatch(config.CertificateSHA256 ?? "", "\\A[0-9a-fA-F]{64}\\z")) throw new InvalidOperationException("登录器服务器配置无效。"); if (string.IsNullOrWhiteSpace(config.UpdateUrl) || ServerDiscovery.IsLegacyUpdateUrl(config.UpdateUrl)) config.UpdateUrl = "https://updates.example/cloud-update/-/releases/download/"; else config.UpdateUrl = ServerDiscovery.NormalizeUrl(config.UpdateUrl); bool loopback = string.Equals(config.Host, "127.0.0.1", StringComparison.OrdinalIgnoreCase); ServerDiscovery.ValidateUpdateUrl(config.UpdateUrl, loopback, config.UpdateUrlTrustedFromDiscovery); if (config.UpdateFallbackUrls != null) for (int i = 0; i < config.UpdateFallbackUrls.Length; i++) if (!string.IsNullOrWhiteSpace(config.UpdateFallbackUrls[i])) { config.UpdateFallbackUrls[i] = ServerDiscovery.NormalizeUrl(config.UpdateFallbackUrls[i]); ServerDiscovery.ValidateUpdateUrl(config.UpdateFallbackUrls[i], loopback, config.UpdateUrlTrustedFromDiscovery); } ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; }
+        public Api(Configuration config) { Config = config; IPAddress ip; if (!IPAddress.TryParse(config.Host, out ip) || config.Port < 1024 || config.Port > 65535 || !Regex.IsMatch(config.CertificateSHA256 ?? "", "\\A[0-9a-fA-F]{64}\\z")) throw new InvalidOperationException("登录器服务器配置无效。"); if (string.IsNullOrWhiteSpace(config.UpdateUrl) || ServerDiscovery.IsLegacyUpdateUrl(config.UpdateUrl)) config.UpdateUrl = ServerDiscovery.DefaultUpdateUrl; else config.UpdateUrl = ServerDiscovery.NormalizeUrl(config.UpdateUrl); bool loopback = string.Equals(config.Host, "127.0.0.1", StringComparison.OrdinalIgnoreCase); ServerDiscovery.ValidateUpdateUrl(config.UpdateUrl, loopback, config.UpdateUrlTrustedFromDiscovery); if (config.UpdateFallbackUrls != null) for (int i = 0; i < config.UpdateFallbackUrls.Length; i++) if (!string.IsNullOrWhiteSpace(config.UpdateFallbackUrls[i])) { config.UpdateFallbackUrls[i] = ServerDiscovery.NormalizeUrl(config.UpdateFallbackUrls[i]); ServerDiscovery.ValidateUpdateUrl(config.UpdateFallbackUrls[i], loopback, config.UpdateUrlTrustedFromDiscovery); } ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; }
         private string[] UpdateBaseUrls() {
             var urls = new List<string>();
             // The mirror that served the last preparation goes first, then the primary, then
             // fallbacks. Exact-string duplicates are dropped. Example: active B, primary A,
             // fallbacks [B, C] gives [B, A, C].
             if (prepared != null && !string.IsNullOrWhiteSpace(prepared.ActiveBaseUrl)) urls.Add(prepared.ActiveBaseUrl);
-            string primary = string.IsNullOrWhiteSpace(Config.UpdateUrl) ? "https://updates.example/cloud-update/-/releases/download/" : Config.UpdateUrl;
+            string primary = string.IsNullOrWhiteSpace(Config.UpdateUrl) ? ServerDiscovery.DefaultUpdateUrl : Config.UpdateUrl;
             if (!urls.Contains(primary)) urls.Add(primary);
             if (Config.UpdateFallbackUrls != null) foreach (string fallback in Config.UpdateFallbackUrls)
                 if (!string.IsNullOrWhiteSpace(fallback) && !urls.Contains(fallback)) urls.Add(fallback);
@@ -51,16 +51,15 @@ using System; using System.Collections.Generic; using System.Diagnostics; using 
             // Stop before game files while a launcher restart is pending.
             if (LauncherRestart.Required()) throw new LauncherUpdatedException();
             var stats = await new FreeStyle.Update.DeltaUpdater(baseUrls, path, 8, true, progress, cancellation).SyncAsync(false, manifest, activeBase, null);
-            var combined = stats;
             // Startup and game-file work are separate update phases, even when
             // one user operation covers both. Keep the final result truthful.
-            combined.FullDownloadedFiles += launcherStats.FullDownloadedFiles;
-            combined.DeltaUpdatedFiles += launcherStats.DeltaUpdatedFiles;
-            combined.ResumedCachedFiles += launcherStats.ResumedCachedFiles;
-            combined.BytesDownloaded += launcherStats.BytesDownloaded;
-            combined.BytesReusedLocally += launcherStats.BytesReusedLocally;
-            prepared = combined; preparedKey = PreparationKey(profile);
-            return combined;
+            stats.FullDownloadedFiles += launcherStats.FullDownloadedFiles;
+            stats.DeltaUpdatedFiles += launcherStats.DeltaUpdatedFiles;
+            stats.ResumedCachedFiles += launcherStats.ResumedCachedFiles;
+            stats.BytesDownloaded += launcherStats.BytesDownloaded;
+            stats.BytesReusedLocally += launcherStats.BytesReusedLocally;
+            prepared = stats; preparedKey = PreparationKey(profile);
+            return stats;
         }
         public async Task<Login> PrepareAndLogin(Profile profile, IProgress<FreeStyle.Update.UpdateProgress> progress, CancellationToken cancellation, Func<Task<Login>> authenticate) {
             bool reusePrepared = PreparedFor(profile);
@@ -78,13 +77,12 @@ using System; using System.Collections.Generic; using System.Diagnostics; using 
                     var repaired = await new FreeStyle.Update.DeltaUpdater(baseUrls, path, 8, true, progress, cancellation).SyncAsync(true, manifest, activeBase, previous);
                     if (LauncherRestart.Required()) throw new LauncherUpdatedException();
                     var full = await new FreeStyle.Update.DeltaUpdater(baseUrls, path, 8, true, progress, cancellation).SyncAsync(false, manifest, activeBase, previous);
-                    var refreshed = full;
-                    refreshed.FullDownloadedFiles += repaired.FullDownloadedFiles;
-                    refreshed.DeltaUpdatedFiles += repaired.DeltaUpdatedFiles;
-                    refreshed.ResumedCachedFiles += repaired.ResumedCachedFiles;
-                    refreshed.BytesDownloaded += repaired.BytesDownloaded;
-                    refreshed.BytesReusedLocally += repaired.BytesReusedLocally;
-                    prepared = refreshed;
+                    full.FullDownloadedFiles += repaired.FullDownloadedFiles;
+                    full.DeltaUpdatedFiles += repaired.DeltaUpdatedFiles;
+                    full.ResumedCachedFiles += repaired.ResumedCachedFiles;
+                    full.BytesDownloaded += repaired.BytesDownloaded;
+                    full.BytesReusedLocally += repaired.BytesReusedLocally;
+                    prepared = full;
                     preparedKey = PreparationKey(profile);
                 } else if (progress != null) progress.Report(new FreeStyle.Update.UpdateProgress("客户端版本一致，正在登录……", 100));
             } else await Prepare(profile, progress, cancellation);

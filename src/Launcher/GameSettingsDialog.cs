@@ -10,7 +10,6 @@ namespace FreeStyle.Launcher {
 /// </summary>
 public sealed class GameSettingsDialog : Form {
     readonly GameSettings settings;
-    readonly bool start;
     readonly CheckBox guides=new CheckBox(), fps=new CheckBox(), latency=new CheckBox();
     readonly CheckBox reports=new CheckBox(), fullscreen=new CheckBox(), vsync=new CheckBox();
     readonly TextBox[] fields=new TextBox[GameKeys.Names.Length];

@@ -169,7 +169,6 @@ public sealed class LauncherForm : Form {
         if (credentials.TryLoad(out SavedLogin saved)) {
             account.Text = saved.Account; password.Text = saved.Password; remember.Checked = true;
         } else {
-            string legacyAccount = LegacyAccount();
             if (File.Exists(legacyAccount)) try { account.Text = File.ReadAllText(legacyAccount).Trim(); } catch (IOException) { }
         }
         // An account passed in that differs from the remembered one replaces it. Its password and
@@ -181,13 +180,12 @@ public sealed class LauncherForm : Form {
         }
         loading = false;
 
-        EventHandler updateOnShown = async (s, e) => {
+        Shown += async (s, e) => {
             // A web code or a resumed restart goes straight to Launch. Otherwise the optional
             // update check runs.
             if (webCode != null || resumeLogin) await Launch();
             else if (updateOnOpen) await UpdateOnOpen();
         };
-        Shown += updateOnShown;
         FormClosing += (s, e) => {
             // Closing while busy is vetoed and cancellation is signalled. Each operation clears
             // busy in its finally and then calls Close again once cancellation has been requested.

@@ -168,8 +168,7 @@ namespace FreeStyle.Launcher
                     // the final byte sent.
                     if(buffer[read-1]==10)break;
                 }
-                var serializer=new System.Web.Script.Serialization.JavaScriptSerializer();
-                return serializer.Deserialize<LauncherResume>(System.Text.Encoding.UTF8.GetString(ms.ToArray()));
+                return new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<LauncherResume>(System.Text.Encoding.UTF8.GetString(ms.ToArray()));
             }
         }
     }

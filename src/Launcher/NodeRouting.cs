@@ -82,7 +82,7 @@ namespace FreeStyle.Launcher
                 }
             }
         }
-        private static async Task<byte[]> ReadResponse(System.Net.Security.SslStream stream, CancellationToken cancellation)
+        private static async Task<byte[]> ReadResponse(SslStream stream, CancellationToken cancellation)
         {
             var headers = new List<byte>();
             var one = new byte[1];
@@ -191,8 +191,7 @@ namespace FreeStyle.Launcher
             {
                 tcp.NoDelay = true;
                 await tcp.ConnectAsync(node.Host, config.Port).ConfigureAwait(false);
-                var socketStream = tcp.GetStream();
-                using (var tls = new SslStream(socketStream, false, validate))
+                using (var tls = new SslStream(tcp.GetStream(), false, validate))
                 {
                     // The configured host name is sent even when connecting to a relay address, so
                     // every relay must present the same pinned certificate.
@@ -291,7 +290,7 @@ namespace FreeStyle.Launcher
             catch (IOException)
             {
             }
-            catch (System.UnauthorizedAccessException)
+            catch (UnauthorizedAccessException)
             {
             }
             return Auto;

@@ -87,7 +87,7 @@ namespace FreeStyle.Update
         {
             // If the runtime rejects the combined protocol value, TLS 1.2 alone is used. These
             // settings are process-wide.
-            try { ServicePointManager.SecurityProtocol = (SecurityProtocolType)(3072 | 12288); }
+            try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; }
             catch { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; }
             // This raises the per-host connection limit so range and small-file workers are not
             // queued behind the default limit.
@@ -126,8 +126,7 @@ namespace FreeStyle.Update
             liveFileLabel = label;
             Interlocked.Exchange(ref liveFileTotal, Math.Max(1L, totalBytes));
             Interlocked.Exchange(ref liveFileBytes, 0L);
-            long now = Stopwatch.GetTimestamp();
-            Interlocked.Exchange(ref speedStartTick, now);
+            Interlocked.Exchange(ref speedStartTick, Stopwatch.GetTimestamp());
             // Zero makes the first chunk of a new transfer report immediately.
             Interlocked.Exchange(ref lastReportTick, 0L);
         }
@@ -307,8 +306,7 @@ namespace FreeStyle.Update
                         using (linked.Token.Register(req.Abort))
                         {
                             linked.CancelAfter(30000);
-                            WebResponse rawResponse = await req.GetResponseAsync().ConfigureAwait(false);
-                            using (HttpWebResponse resp = (HttpWebResponse)rawResponse)
+                            using (HttpWebResponse resp = (HttpWebResponse)await req.GetResponseAsync().ConfigureAwait(false))
                             {
                                 if (IsRedirectStatus(resp.StatusCode))
                                 {
@@ -324,8 +322,7 @@ namespace FreeStyle.Update
                                     // A ranged request must return 206 and a plain one 200, so a
                                     // server that ignores Range and sends the whole file is
                                     // rejected.
-                                    int expected = ranged ? 206 : 200;
-                                    if (resp.StatusCode != (HttpStatusCode)expected)
+                                    if (resp.StatusCode != (ranged ? HttpStatusCode.PartialContent : HttpStatusCode.OK))
                                         throw new IOException("Unexpected HTTP status " + (int)resp.StatusCode + " for " + current);
                                     // For ranges the length comes from the requested bounds, not
                                     // the header. It is checked against maxBytes before it sizes
@@ -478,8 +475,7 @@ namespace FreeStyle.Update
                     using (linked.Token.Register(req.Abort))
                     {
                         linked.CancelAfter(20000);
-                        WebResponse raw = await req.GetResponseAsync().ConfigureAwait(false);
-                        using (HttpWebResponse resp = (HttpWebResponse)raw)
+                        using (HttpWebResponse resp = (HttpWebResponse)await req.GetResponseAsync().ConfigureAwait(false))
                         {
                             if (!IsRedirectStatus(resp.StatusCode)) return current;
                             string location = resp.Headers["Location"];
@@ -1263,8 +1259,7 @@ namespace FreeStyle.Update
                 // sync keeps its ready cache.
                 if (!launcherOnly)
                 {
-                    var serializer = new JavaScriptSerializer();
-                    AtomicWriteText(WorkPath("installed.json"), serializer.Serialize(new { Version = manifest.Version, CheckedAt = DateTime.UtcNow.ToString("o"), Files = manifest.Files.Length }));
+                    AtomicWriteText(WorkPath("installed.json"), new JavaScriptSerializer().Serialize(new { Version = manifest.Version, CheckedAt = DateTime.UtcNow.ToString("o"), Files = manifest.Files.Length }));
                     await Task.Run(CleanWorkCache).ConfigureAwait(false);
                 }
                 timer.Stop();
